@@ -5,6 +5,8 @@ using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
 using AppContainer;
+using DMI;
+using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace AssemblyRessourceManifest.Tests
@@ -13,6 +15,13 @@ namespace AssemblyRessourceManifest.Tests
     {
         private static readonly Assembly App = typeof(DMISQLiteInterface).Assembly;
         private static readonly Assembly Library = typeof(RessourceManifest).Assembly;
+
+        private const string Manifest = "SELECT NAME, MAJOR, MINOR, BUILD, REVISION, ORDINANCE FROM ASSEMBLY_RESSOURCE_MANFEST ORDER BY ID;";
+
+        private static DMISQLiteInterface NewDataBase()
+        {
+            return new DMISQLiteInterface(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db"));
+        }
 
         private static string Rows(DMISQLiteInterface con, string sql)
         {
@@ -23,16 +32,17 @@ namespace AssemblyRessourceManifest.Tests
         [Fact]
         public void ApplyDataBaseSettings_RunsAndRecordsEachScriptUpToTheAssemblyVersionOnce()
         {
-            var con = new DMISQLiteInterface(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db"));
-            const string manifest = "SELECT NAME, MAJOR, MINOR, BUILD, REVISION, ORDINANCE FROM ASSEMBLY_RESSOURCE_MANFEST ORDER BY ID;";
+            // QRCODE_APP is listed, and its manifest was embedded without being encrypted: it alone is skipped.
+            Assembly.Load("QRCODE_APP");
+            var con = NewDataBase();
             const string applied = "AssemblyRessourceManifest 1 0 0 0 1;AppContainer 1 0 0 0 1;AppContainer 1 0 0 0 2;AppContainer 1 1 0 0 1";
 
             RessourceManifest.ApplyDataBaseSettings(con);
-            Assert.Equal(applied, Rows(con, manifest));
+            Assert.Equal(applied, Rows(con, Manifest));
             Assert.Equal("Theme Dark;Language EN", Rows(con, "SELECT * FROM APP_SETTING;"));
 
             RessourceManifest.ApplyDataBaseSettings(con);
-            Assert.Equal(applied, Rows(con, manifest));
+            Assert.Equal(applied, Rows(con, Manifest));
             Assert.Equal("Theme Dark;Language EN", Rows(con, "SELECT * FROM APP_SETTING;"));
         }
 
@@ -40,6 +50,41 @@ namespace AssemblyRessourceManifest.Tests
         public void ApplyDataBaseSettings_WithoutConnection_Throws()
         {
             Assert.Throws<ArgumentNullException>(() => RessourceManifest.ApplyDataBaseSettings(null));
+        }
+
+        [Fact]
+        public void ApplyDataBaseSettings_WhenAScriptOrItsRecordFails_Throws()
+        {
+            var con = NewDataBase();
+            con.Exec("CREATE TABLE APP_SETTING (NAME VARCHAR(50), VALUE VARCHAR(50));");
+            Assert.Throws<SqliteException>(() => RessourceManifest.ApplyDataBaseSettings(con));
+            Assert.Equal("AssemblyRessourceManifest 1 0 0 0 1", Rows(con, Manifest));
+
+            Assert.Throws<InvalidOperationException>(() => RessourceManifest.ApplyDataBaseSettings(new RecordFailsInterface()));
+        }
+
+        private class RecordFailsInterface : DMISQLInterface
+        {
+            private readonly DMISQLiteInterface _con = NewDataBase();
+
+            public DataTable Select(string sql)
+            {
+                return _con.Select(sql);
+            }
+
+            public int SelectInt(string sql)
+            {
+                return _con.SelectInt(sql);
+            }
+
+            public void Exec(string sql)
+            {
+                if (sql.StartsWith("INSERT INTO ASSEMBLY_RESSOURCE_MANFEST"))
+                {
+                    throw new InvalidOperationException("The record is refused.");
+                }
+                _con.Exec(sql);
+            }
         }
         #endregion
 

@@ -142,12 +142,15 @@ namespace AssemblyRessourceManifest
         {
             List<(Assembly, XElement)> result = new List<(Assembly, XElement)>();
             Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
-            try
+            foreach (Assembly a in assemblies.Where(r => IsAssemblyDMI(r.GetName().Name)))
             {
-                result = assemblies.Where(r => IsAssemblyDMI(r.GetName().Name)).Select(a => (a, XElement.Parse(GetResourceXmlFile(a)))).ToList();
-            }
-            catch (Exception)
-            {
+                try
+                {
+                    result.Add((a, XElement.Parse(GetResourceXmlFile(a))));
+                }
+                catch (Exception)
+                {
+                }
             }
 
 
@@ -252,8 +255,11 @@ namespace AssemblyRessourceManifest
 
             List<(Assembly, XElement)> assemblies = GetAssemblyDatabaseManifestXML();
             var currentAssembly = assemblies.FirstOrDefault(a => a.Item1.GetName().Name == Assembly.GetAssembly(typeof(RessourceManifest)).GetName().Name);
-            assemblies.Remove(currentAssembly);
-            assemblies.Insert(0, currentAssembly);
+            if (currentAssembly.Item1 != null)
+            {
+                assemblies.Remove(currentAssembly);
+                assemblies.Insert(0, currentAssembly);
+            }
             assemblies.ForEach(w =>
             {
                 foreach (var version in w.Item2.Element("Versions").Elements("Version").Where(v => new Version(int.Parse(v.Attribute("Major").Value), int.Parse(v.Attribute("Minor").Value), int.Parse(v.Attribute("Build").Value), int.Parse(v.Attribute("Revision").Value)) <= w.Item1.GetName().Version).OrderBy(o => int.Parse(o.Attribute("Major").Value)).ThenBy(o => int.Parse(o.Attribute("Minor").Value)).ThenBy(o => int.Parse(o.Attribute("Build").Value)).ThenBy(o => int.Parse(o.Attribute("Revision").Value)).Elements())
@@ -277,7 +283,7 @@ namespace AssemblyRessourceManifest
                         {
                             con.Exec(version.Value);
                         }
-                        catch { executed_sql = false; }
+                        catch { executed_sql = false; throw; }
                         if (executed_sql)
                         {
                             sql_select_str = "select max(ID) FROM ASSEMBLY_RESSOURCE_MANFEST;";
@@ -292,6 +298,7 @@ namespace AssemblyRessourceManifest
                             }
                             catch (Exception)
                             {
+                                throw;
                             }
                         }
                     }
