@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Xml.Linq;
 
 namespace AssemblyRessourceManifest
@@ -7,16 +6,14 @@ namespace AssemblyRessourceManifest
     {
         public static XElement CreateParam(XElement clone, string functionalityName)
         {
-            var V_XATTRIBUTE = new XAttribute("Name", functionalityName);
-            var V_XELEMENT = new XElement("Functionality", V_XATTRIBUTE);
-            var V_PARAMS_XELEMENT = new XElement("Params");
-            V_XELEMENT.Add(V_PARAMS_XELEMENT);
-            var V_PARAM_XElements = clone.Element("params").Elements("param").ToList();
-            foreach (var par in V_PARAM_XElements)
+            var functionality = new XElement("Functionality", new XAttribute("Name", functionalityName));
+            var paramsElement = new XElement("Params");
+            functionality.Add(paramsElement);
+            foreach (var par in clone.Element("params").Elements("param"))
             {
-                V_PARAMS_XELEMENT.Add(new XElement(par));
+                paramsElement.Add(new XElement(par));
             }
-            return V_XELEMENT;
+            return functionality;
         }
     }
 }
