@@ -22,7 +22,7 @@ namespace AssemblyRessourceManifest
         #region ENCRYPTION MODE & HELPHERS
         private const string Key = "00-00-00-00-00-00-00-00-00-00-00-00-00-00-00-00-00-00-00-00-00-00-00-00-00-00-00-00-00-00-00-00";
         private const string IV = "00-00-00-00-00-00-00-00-00-00-00-00-00-00-00-00";
-        private static Byte[] Reverse(string value)
+        private static Byte[] HexToBytes(string value)
         {
             return value.Split('-').Select(x => byte.Parse(x, System.Globalization.NumberStyles.HexNumber))
          .ToArray();
@@ -39,8 +39,8 @@ namespace AssemblyRessourceManifest
             string encrypted;
             using (Aes aesAlg = Aes.Create())
             {
-                aesAlg.Key = Reverse(Key);
-                aesAlg.IV = Reverse(IV);
+                aesAlg.Key = HexToBytes(Key);
+                aesAlg.IV = HexToBytes(IV);
                 var encryptor = aesAlg.CreateEncryptor(aesAlg.Key, aesAlg.IV);
                 using (MemoryStream msEncrypt = new MemoryStream())
                 {
@@ -88,10 +88,10 @@ namespace AssemblyRessourceManifest
 
             using (Aes aesAlg = Aes.Create())
             {
-                aesAlg.Key = Reverse(Key);
-                aesAlg.IV = Reverse(IV);
+                aesAlg.Key = HexToBytes(Key);
+                aesAlg.IV = HexToBytes(IV);
                 var decryptor = aesAlg.CreateDecryptor(aesAlg.Key, aesAlg.IV);
-                using (MemoryStream msDecrypt = new MemoryStream(Reverse(cipherText)))
+                using (MemoryStream msDecrypt = new MemoryStream(HexToBytes(cipherText)))
                 {
                     using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
                     {
