@@ -193,7 +193,7 @@ namespace AssemblyRessourceManifest
                     try
                     {
                         XElement el = null;
-                        string names = func.Attribute("Name").Value;
+                        string name = func.Attribute("Name").Value;
                         var client = func.Element("Clients").Elements("Client").Where(ac => ac.Attribute("UID").Value == Client_UID).FirstOrDefault();
                         if (func.Attribute("defaultRule").Value == "DISABLE")
                         {
@@ -204,20 +204,20 @@ namespace AssemblyRessourceManifest
                         }
                         if (func.Attribute("defaultRule").Value == "ENABLE" && client == null)
                         {
-                            el = ConfiurationParamHelpher.CreateParam(func, names);
+                            el = ConfiurationParamHelpher.CreateParam(func, name);
                         }
                         if (func.Attribute("defaultRule").Value == "ENABLE" && client != null)
                         {
                             if (client?.Attribute("Rule").Value == "ENABLE")
                             {
-                                el = ConfiurationParamHelpher.CreateParam(client, names);
+                                el = ConfiurationParamHelpher.CreateParam(client, name);
                             }
                         }
                         if (func.Attribute("defaultRule").Value == "DISABLE" && client != null)
                         {
                             if (client?.Attribute("Rule").Value == "ENABLE")
                             {
-                                el = ConfiurationParamHelpher.CreateParam(client, names);
+                                el = ConfiurationParamHelpher.CreateParam(client, name);
                             }
                         }
 
