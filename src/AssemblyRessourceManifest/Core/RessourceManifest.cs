@@ -170,7 +170,7 @@ namespace AssemblyRessourceManifest
             using (Stream stream = assembly.GetManifestResourceStream(versionFilename))
             using (StreamReader reader = new StreamReader(stream))
             {
-                return XElement.Parse(reader?.ReadToEnd());
+                return XElement.Parse(reader.ReadToEnd());
             }
         }
 
@@ -197,7 +197,7 @@ namespace AssemblyRessourceManifest
                         var client = func.Element("Clients").Elements("Client").Where(ac => ac.Attribute("UID").Value == Client_UID).FirstOrDefault();
                         if (func.Attribute("defaultRule").Value == "DISABLE")
                         {
-                            if (client == null || client?.Attribute("Rule").Value == "DISABLE")
+                            if (client == null || client.Attribute("Rule").Value == "DISABLE")
                             {
                                 continue;
                             }
@@ -208,14 +208,14 @@ namespace AssemblyRessourceManifest
                         }
                         if (func.Attribute("defaultRule").Value == "ENABLE" && client != null)
                         {
-                            if (client?.Attribute("Rule").Value == "ENABLE")
+                            if (client.Attribute("Rule").Value == "ENABLE")
                             {
                                 el = ConfiurationParamHelpher.CreateParam(client, name);
                             }
                         }
                         if (func.Attribute("defaultRule").Value == "DISABLE" && client != null)
                         {
-                            if (client?.Attribute("Rule").Value == "ENABLE")
+                            if (client.Attribute("Rule").Value == "ENABLE")
                             {
                                 el = ConfiurationParamHelpher.CreateParam(client, name);
                             }
