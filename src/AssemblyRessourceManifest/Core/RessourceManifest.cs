@@ -223,9 +223,8 @@ namespace AssemblyRessourceManifest
 
                         if (el != null) configSettings.Add(el);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        ex.ToString();
                     }
                 }
 
